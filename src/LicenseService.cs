@@ -64,10 +64,10 @@ public sealed class LicenseService : ILicenseService
             CreatedAt = createdAt
         };
 
-        var compact = JsonSerializer.Serialize(request, JsonOptions);
+        var requestJson = JsonSerializer.Serialize(request, JsonOptions);
         // The request code is the Base64Url form of the camelCase JSON, so key, hash, id and time
         // travel as one copyable string.
-        return new ManualActivationRequest(request.LicenseKey, request.MachineHash, requestId, createdAt, Base64Url(Encoding.UTF8.GetBytes(compact)));
+        return new ManualActivationRequest(request.LicenseKey, request.MachineHash, requestId, createdAt, Base64Url(Encoding.UTF8.GetBytes(requestJson)));
     }
 
     public SignedLicenseToken IssueToken(string licenseKey, IReadOnlyCollection<string> machineHashes, ECDsa privateKey, string reason)
